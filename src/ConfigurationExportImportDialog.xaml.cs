@@ -1,0 +1,22 @@
+using System.Xml.Serialization;
+using MahApps.Metro.Controls.Dialogs;
+using OBNELIN.Marker.JobElement;
+using OBNELIN.Marker.JobElement.JobElements;
+using OBNELIN.Marker.JobElement.Modulation;
+using ScanfieldManager;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace ScanfieldManager
+{
+    /// <summary>
+    /// Interaction logic for ConfigImportExportDialog.xaml
+    /// </summary>
+    public partial class ConfigImportExportDialog : UserControl
+    {
+        public ConfigImportExportDialog() {
+            // Loads the paired XAML markup; named elements stay null until this call returns.
+            InitializeComponent();
+        }
+    }
+}
