@@ -27,6 +27,7 @@ using OBNELIN.Marker.GUI.Main.Views;
 using OBNELIN.ScanfieldManager;
 using OBNELIN.ScanfieldManager.Calibration;
 using OBNELIN.SPICE3;
+using OBNELIN.Shared;
 using Newtonsoft.Json;
 using Prism.Events;
 using QuickConverter;
@@ -95,6 +96,19 @@ namespace ScanfieldManager
 
             // Modules are initialized right after they are added, from inside the catalog setup.
             InitializeModules();
+        }
+        /// <summary>
+        /// MainWindowViewModel is a singleton, so Initialize sets up the very view model that the
+        /// shell shows. The host modules register their services; the API and its licence manager
+        /// come from Calibrations.MarkerAPI.
+        /// </summary>
+        protected override void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            containerRegistry.RegisterInstance(Calibrations.MarkerAPI);
+            containerRegistry.RegisterInstance(Calibrations.MarkerAPI.LicenseManager);
+            containerRegistry.RegisterSingleton<MainWindowViewModel>();
+            containerRegistry.RegisterDialog<SetupDialog, SetupDialogViewModel>();
+            containerRegistry.RegisterDialog<ConfigImportExportDialog, ConfigImportExportDialogViewModel>();
         }
         protected override Window CreateShell()
         {

@@ -397,6 +397,15 @@ namespace ScanfieldManager
         }
 
         /// <summary>
+        /// Kept apart from ReadConfigFromZip, so that the import compiles and runs where no WPF is
+        /// loaded (the tests under Mono).
+        /// </summary>
+        void ShowMessageBoxError(string content)
+        {
+            MessageBox.Show(content, "Error", MessageBoxButton.OK);
+        }
+
+        /// <summary>
         /// Returns false only when the user declines to overwrite. Errors from the export
         /// propagate.
         /// </summary>
@@ -421,7 +430,7 @@ namespace ScanfieldManager
             if (!File.Exists(ImportPath))
             {
                 string messageFile = "File not found.\n" + ImportPath;
-                MessageBox.Show(messageFile, "Error", MessageBoxButton.OK);
+                ShowMessageBoxError(messageFile);
                 _actions[_actionNext].IsInteractionEnd = false;
                 return;
             }

@@ -1,8 +1,4 @@
 using System.Xml.Serialization;
-using MahApps.Metro.Controls.Dialogs;
-using OBNELIN.Marker.JobElement;
-using OBNELIN.Marker.JobElement.JobElements;
-using OBNELIN.Marker.JobElement.Modulation;
 using ScanfieldManager;
 using System.Windows;
 using System.Windows.Controls;

@@ -743,7 +743,7 @@ namespace ScanfieldManager
             try
             {
                 // Load user settings
-                var userSettings = (UserSettings)MarkerAPI.ConfigurationManager.LoadConfiguration<UserSettingsBase64>("UserSettings", ConfigurationLevel.User);
+                var userSettings = (UserSettings)MarkerAPI.ConfigurationManager.LoadConfiguration<UserSettingsBase64>("UserSettings", ConfigurationLevel.Local);
 
                 var setupDialogParameters = new DialogParameters
                 {
@@ -794,6 +794,9 @@ namespace ScanfieldManager
                             {
                                 var updateDatabaseView = new UpdateDatabaseView(DatabaseAccess.Instance.Filename, DatabaseAccess.Instance.GetVersion(), DatabaseUpdate.DatabaseVersion);
                                 var dialogResult = updateDatabaseView.ShowDialog();
+                                // The path saved since differs when another file was opened in the
+                                // update view.
+                                userSettings = (UserSettings)MarkerAPI.ConfigurationManager.LoadConfiguration<UserSettingsBase64>("UserSettings", ConfigurationLevel.Local);
                                 if (userSettings.DatabasePath != databasePath)
                                     SwitchDatabase(userSettings.DatabasePath);
                                 else if (!dialogResult.HasValue || !dialogResult.Value)

@@ -1,4 +1,3 @@
-using OBNELIN.Marker.GUI.Common.Views;
 using System.Windows;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media.Effects;

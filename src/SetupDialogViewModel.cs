@@ -1,6 +1,4 @@
-using Prism;
 using Prism.Commands;
-using Prism.Interactivity;
 using Prism.Ioc;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
