@@ -287,24 +287,6 @@ namespace ScanfieldManager
         }
 
         /// <summary>
-        /// The pattern settings of the calibration, which each calibration type exposes itself.
-        /// </summary>
-        private static CalibrationPatternSettings GetPatternSettings(ICalibration calibration)
-        {
-            switch (calibration)
-            {
-                case ZCalibration z:
-                    return z.PatternSettings;
-                case SingleFieldXYCalibration single:
-                    return single.PatternSettings;
-                case MultiFieldXYCalibration multi:
-                    return multi.PatternSettings;
-                default:
-                    return null;
-            }
-        }
-
-        /// <summary>
         /// Shows the marking view and sends the selected calibration's grid to the chosen scan
         /// controller, with the laser on (Mark) or off (Preview), until it ends or is cancelled.
         /// </summary>
@@ -338,7 +320,7 @@ namespace ScanfieldManager
             StatusText = $"{action} \"{SelectedCalibration.Name}\" on {SelectedScanController}...";
             try
             {
-                var positions = GetPatternSettings(SelectedCalibration).GetGridPositions();
+                var positions = ((PatternCalibration)SelectedCalibration).PatternSettings.GetGridPositions();
                 await scanController.MarkAsync(positions, laserOn, cancellationTokenSource.Token);
                 StatusText = $"{action} \"{SelectedCalibration.Name}\" finished.";
             }
