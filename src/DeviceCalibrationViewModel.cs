@@ -1,19 +1,20 @@
 using Prism.Events;
-using Prism.Mvvm;
-
-using OBNELIN.Marker.Plugin;
-
-using System;
-using System.Collections.ObjectModel;
-using System.Linq;
 
 namespace ScanfieldManager
 {
     /// <summary>
     /// The Maintenance page: its tab and the choice of the image provider.
     /// </summary>
-    public class DeviceCalibrationViewModel : BindableBase
+    public class DeviceCalibrationViewModel : ImageProviderPageViewModel
     {
+        /// <summary>
+        /// The event aggregator is taken as MainWindowViewModel hands it in; this view model does
+        /// not use it.
+        /// </summary>
+        public DeviceCalibrationViewModel(IEventAggregator eventAggregator)
+        {
+        }
+
         /// <summary>
         /// The tab shown on the Maintenance page; Home sets it back to 0.
         /// </summary>
@@ -23,65 +24,5 @@ namespace ScanfieldManager
             set { SetProperty(ref _tabIndex, value); }
         }
         private int _tabIndex;
-
-        /// <summary>
-        /// The configured image providers, rebuilt when the configuration changes.
-        /// </summary>
-        public ObservableCollection<IImageProvider> ImageProviders
-        {
-            get { return _imageProviders; }
-            set { SetProperty(ref _imageProviders, value); }
-        }
-        private ObservableCollection<IImageProvider> _imageProviders;
-
-        /// <summary>
-        /// MainWindowViewModel listens for this property by name to remember the choice.
-        /// </summary>
-        public IImageProvider SelectedImageProvider
-        {
-            get { return _selectedImageProvider; }
-            set { SetProperty(ref _selectedImageProvider, value); }
-        }
-        private IImageProvider _selectedImageProvider;
-
-        /// <summary>
-        /// Mirrored by MainWindowViewModel by name.
-        /// </summary>
-        public string StatusText
-        {
-            get { return _statusText; }
-            set { SetProperty(ref _statusText, value); }
-        }
-        private string _statusText;
-
-        /// <summary>
-        /// Mirrored by MainWindowViewModel by name.
-        /// </summary>
-        public bool IsBusy
-        {
-            get { return _isBusy; }
-            set { SetProperty(ref _isBusy, value); }
-        }
-        private bool _isBusy;
-
-        /// <summary>
-        /// The event aggregator is taken as MainWindowViewModel hands it in; this view model does
-        /// not use it.
-        /// </summary>
-        public DeviceCalibrationViewModel(IEventAggregator eventAggregator)
-        {
-            ImageProviders = new ObservableCollection<IImageProvider>(ImageProviderConfigViewModel.CreateConfiguredImageProviders());
-        }
-
-        /// <summary>
-        /// Rebuilds ImageProviders from the stored labels and keeps the selection when its label
-        /// still exists.
-        /// </summary>
-        public void OnConfiguredProvidersChanged(object sender, EventArgs e)
-        {
-            var selectedLabel = SelectedImageProvider?.Label;
-            ImageProviders = new ObservableCollection<IImageProvider>(ImageProviderConfigViewModel.CreateConfiguredImageProviders());
-            SelectedImageProvider = ImageProviders.FirstOrDefault(p => p.Label == selectedLabel);
-        }
     }
 }

@@ -1,78 +1,20 @@
 using Prism.Events;
-using Prism.Mvvm;
 
 using OBNELIN.Marker.Common.GUI;
-using OBNELIN.Marker.Plugin;
-
-using System;
-using System.Collections.ObjectModel;
-using System.Linq;
 
 namespace ScanfieldManager
 {
     /// <summary>
     /// The Analyze page: the choice of the image provider.
     /// </summary>
-    public class MeasureViewModel : BindableBase
+    public class MeasureViewModel : ImageProviderPageViewModel
     {
-        /// <summary>
-        /// The configured image providers, rebuilt when the configuration changes.
-        /// </summary>
-        public ObservableCollection<IImageProvider> ImageProviders
-        {
-            get { return _imageProviders; }
-            set { SetProperty(ref _imageProviders, value); }
-        }
-        private ObservableCollection<IImageProvider> _imageProviders;
-
-        /// <summary>
-        /// MainWindowViewModel listens for this property by name to remember the choice.
-        /// </summary>
-        public IImageProvider SelectedImageProvider
-        {
-            get { return _selectedImageProvider; }
-            set { SetProperty(ref _selectedImageProvider, value); }
-        }
-        private IImageProvider _selectedImageProvider;
-
-        /// <summary>
-        /// Mirrored by MainWindowViewModel by name.
-        /// </summary>
-        public string StatusText
-        {
-            get { return _statusText; }
-            set { SetProperty(ref _statusText, value); }
-        }
-        private string _statusText;
-
-        /// <summary>
-        /// Mirrored by MainWindowViewModel by name.
-        /// </summary>
-        public bool IsBusy
-        {
-            get { return _isBusy; }
-            set { SetProperty(ref _isBusy, value); }
-        }
-        private bool _isBusy;
-
         /// <summary>
         /// The event aggregator and dialog service are taken as MainWindowViewModel hands them in;
         /// this view model uses neither.
         /// </summary>
         public MeasureViewModel(IEventAggregator eventAggregator, RayguideDialogService rayguideDialogService)
         {
-            ImageProviders = new ObservableCollection<IImageProvider>(ImageProviderConfigViewModel.CreateConfiguredImageProviders());
-        }
-
-        /// <summary>
-        /// Rebuilds ImageProviders from the stored labels and keeps the selection when its label
-        /// still exists.
-        /// </summary>
-        public void OnConfiguredProvidersChanged(object sender, EventArgs e)
-        {
-            var selectedLabel = SelectedImageProvider?.Label;
-            ImageProviders = new ObservableCollection<IImageProvider>(ImageProviderConfigViewModel.CreateConfiguredImageProviders());
-            SelectedImageProvider = ImageProviders.FirstOrDefault(p => p.Label == selectedLabel);
         }
 
         /// <summary>

@@ -50,19 +50,49 @@ namespace OBNELIN.Marker.GUI.Plugin
     }
 
     /// <summary>
-    /// The scan controllers: the selected one is edited in Name, IPAddress and CorrectionFile.
+    /// The fields of a scan controller that the device views edit.
     /// </summary>
-    public class ActiveDevicesViewModel : BindableBase
+    public abstract class ScanControllerFormViewModel : BindableBase
     {
-        private readonly DeviceControllerService _deviceControllerService;
-        private ScanControllerEntry _selectedScanController;
+        protected readonly DeviceControllerService _deviceControllerService;
         private string _name;
         private string _ipAddress;
         private string _correctionFile;
 
-        public ActiveDevicesViewModel(DeviceControllerService deviceControllerService)
+        protected ScanControllerFormViewModel(DeviceControllerService deviceControllerService)
         {
             _deviceControllerService = deviceControllerService;
+        }
+
+        public string Name
+        {
+            get => _name;
+            set => SetProperty(ref _name, value);
+        }
+
+        public string IPAddress
+        {
+            get => _ipAddress;
+            set => SetProperty(ref _ipAddress, value);
+        }
+
+        public string CorrectionFile
+        {
+            get => _correctionFile;
+            set => SetProperty(ref _correctionFile, value);
+        }
+    }
+
+    /// <summary>
+    /// The scan controllers: the selected one is edited in Name, IPAddress and CorrectionFile.
+    /// </summary>
+    public class ActiveDevicesViewModel : ScanControllerFormViewModel
+    {
+        private ScanControllerEntry _selectedScanController;
+
+        public ActiveDevicesViewModel(DeviceControllerService deviceControllerService)
+            : base(deviceControllerService)
+        {
             UpdateCommand = new DelegateCommand(OnUpdate);
             RemoveCommand = new DelegateCommand(OnRemove);
         }
@@ -82,24 +112,6 @@ namespace OBNELIN.Marker.GUI.Plugin
                     CorrectionFile = value.CorrectionFile;
                 }
             }
-        }
-
-        public string Name
-        {
-            get => _name;
-            set => SetProperty(ref _name, value);
-        }
-
-        public string IPAddress
-        {
-            get => _ipAddress;
-            set => SetProperty(ref _ipAddress, value);
-        }
-
-        public string CorrectionFile
-        {
-            get => _correctionFile;
-            set => SetProperty(ref _correctionFile, value);
         }
 
         public DelegateCommand UpdateCommand { get; }
@@ -128,35 +140,12 @@ namespace OBNELIN.Marker.GUI.Plugin
     /// <summary>
     /// Adds a scan controller.
     /// </summary>
-    public class DeviceDirectoryViewModel : BindableBase
+    public class DeviceDirectoryViewModel : ScanControllerFormViewModel
     {
-        private readonly DeviceControllerService _deviceControllerService;
-        private string _name;
-        private string _ipAddress;
-        private string _correctionFile;
-
         public DeviceDirectoryViewModel(DeviceControllerService deviceControllerService)
+            : base(deviceControllerService)
         {
-            _deviceControllerService = deviceControllerService;
             AddCommand = new DelegateCommand(OnAdd);
-        }
-
-        public string Name
-        {
-            get => _name;
-            set => SetProperty(ref _name, value);
-        }
-
-        public string IPAddress
-        {
-            get => _ipAddress;
-            set => SetProperty(ref _ipAddress, value);
-        }
-
-        public string CorrectionFile
-        {
-            get => _correctionFile;
-            set => SetProperty(ref _correctionFile, value);
         }
 
         public DelegateCommand AddCommand { get; }
