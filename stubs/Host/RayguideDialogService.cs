@@ -15,9 +15,6 @@ namespace OBNELIN.Marker.Common.GUI
         {
         }
 
-        /// <summary>
-        /// The window follows the view model's ResizeMode, which is set when the dialog opens.
-        /// </summary>
         protected override Window CreateDialogWindow(FrameworkElement view, IDialogAware viewModel)
         {
             var window = new RayguideDialogWindow { DataContext = viewModel };
@@ -25,13 +22,6 @@ namespace OBNELIN.Marker.Common.GUI
             if (viewModel is BaseDialogAwareViewModel dialogViewModel)
             {
                 window.ResizeMode = (ResizeMode)dialogViewModel.ResizeMode;
-                dialogViewModel.PropertyChanged += (sender, e) =>
-                {
-                    if (e.PropertyName == nameof(BaseDialogAwareViewModel.ResizeMode))
-                    {
-                        window.ResizeMode = (ResizeMode)dialogViewModel.ResizeMode;
-                    }
-                };
             }
             return window;
         }

@@ -80,24 +80,30 @@ namespace Prism.Services.Dialogs
             _containerProvider = containerProvider;
         }
 
+        /// <summary>
+        /// The dialog is opened with the parameters before its view gets the view model, so the
+        /// view finds the view model filled in.
+        /// </summary>
         public void ShowDialog(string name, IDialogParameters parameters, Action<IDialogResult> callback)
         {
             var view = (FrameworkElement)_containerProvider.Resolve(typeof(object), name);
-            ViewModelLocationProvider.AutoWireViewModel(view, (v, vm) => ((FrameworkElement)v).DataContext = vm);
-            var viewModel = view.DataContext as IDialogAware;
-            var window = CreateDialogWindow(view, viewModel);
-            window.Owner = Application.Current?.MainWindow;
+            object viewModel = null;
+            ViewModelLocationProvider.AutoWireViewModel(view, (v, vm) => viewModel = vm);
+            var dialogAware = viewModel as IDialogAware;
+            dialogAware?.OnDialogOpened(parameters);
+            view.DataContext = viewModel;
 
+            var window = CreateDialogWindow(view, dialogAware);
+            window.Owner = Application.Current?.MainWindow;
+            window.Title = dialogAware?.Title;
             IDialogResult result = null;
-            if (viewModel != null)
+            if (dialogAware != null)
             {
-                viewModel.RequestClose += r =>
+                dialogAware.RequestClose += r =>
                 {
                     result = r;
                     window.Close();
                 };
-                viewModel.OnDialogOpened(parameters);
-                window.Title = viewModel.Title;
             }
             window.ShowDialog();
             callback?.Invoke(result ?? new DialogResult());
