@@ -1,5 +1,3 @@
-using Prism.Mvvm;
-
 using OBNELIN.Marker.Plugin;
 
 using System;
@@ -11,7 +9,7 @@ namespace ScanfieldManager
     /// <summary>
     /// A page with the choice of the image provider: the Analyze and the Maintenance page.
     /// </summary>
-    public abstract class ImageProviderPageViewModel : BindableBase
+    public abstract class ImageProviderPageViewModel : PageViewModel
     {
         protected ImageProviderPageViewModel()
         {
@@ -37,26 +35,6 @@ namespace ScanfieldManager
             set { SetProperty(ref _selectedImageProvider, value); }
         }
         private IImageProvider _selectedImageProvider;
-
-        /// <summary>
-        /// Mirrored by MainWindowViewModel by name.
-        /// </summary>
-        public string StatusText
-        {
-            get { return _statusText; }
-            set { SetProperty(ref _statusText, value); }
-        }
-        private string _statusText;
-
-        /// <summary>
-        /// Mirrored by MainWindowViewModel by name.
-        /// </summary>
-        public bool IsBusy
-        {
-            get { return _isBusy; }
-            set { SetProperty(ref _isBusy, value); }
-        }
-        private bool _isBusy;
 
         /// <summary>
         /// Rebuilds ImageProviders from the stored labels and keeps the selection when its label

@@ -1,6 +1,5 @@
 using Prism.Commands;
 using Prism.Events;
-using Prism.Mvvm;
 using Prism.Services.Dialogs;
 
 using OBNELIN.Marker.Common.GUI;
@@ -25,7 +24,7 @@ namespace ScanfieldManager
     /// The New calibration page with its three sub-pages: 0 choose the calibration, scan
     /// controller and workspace; 1 its pattern and mark settings; 2 the marking view.
     /// </summary>
-    public class MarkViewModel : BindableBase
+    public class MarkViewModel : PageViewModel
     {
         /// <summary>
         /// The sub-page of the marking view, the only one whose leaving is asked.
@@ -127,26 +126,6 @@ namespace ScanfieldManager
             set { SetProperty(ref _previewInProgress, value); }
         }
         private bool _previewInProgress;
-
-        /// <summary>
-        /// Mirrored by MainWindowViewModel by name.
-        /// </summary>
-        public string StatusText
-        {
-            get { return _statusText; }
-            set { SetProperty(ref _statusText, value); }
-        }
-        private string _statusText;
-
-        /// <summary>
-        /// Mirrored by MainWindowViewModel by name.
-        /// </summary>
-        public bool IsBusy
-        {
-            get { return _isBusy; }
-            set { SetProperty(ref _isBusy, value); }
-        }
-        private bool _isBusy;
 
         #endregion
 
