@@ -131,12 +131,15 @@ namespace ScanfieldManager
         }
 
         /// <summary>
-        /// Stores the labels, rebuilds the list from the store and tells the listeners.
+        /// Stores the labels, rebuilds the list from the store, re-evaluates Add and Rename against
+        /// it and tells the listeners.
         /// </summary>
         private void SaveLabels(List<string> labels)
         {
             Calibrations.MarkerAPI.ConfigurationManager.SaveConfiguration(labels, ConfigurationName, ConfigurationLevel.Machine);
             ReloadConfiguredImageProviders();
+            AddCommand.RaiseCanExecuteChanged();
+            RenameCommand.RaiseCanExecuteChanged();
             ConfiguredProvidersChanged?.Invoke(this, EventArgs.Empty);
         }
 
