@@ -80,11 +80,11 @@ namespace OBNELIN.ScanfieldManager.Calibration
 
         /// <summary>
         /// As OpenOrRequestDatabasePath(string, string), with the message built from the error of
-        /// the path (null when the path is empty).
+        /// the path (one that says no database file is given when the path is empty).
         /// </summary>
         public bool OpenOrRequestDatabasePath(string path, Func<Exception, string> message)
         {
-            Exception error = null;
+            Exception error = new FileNotFoundException("No database file is given.");
             if (!string.IsNullOrEmpty(path))
             {
                 try
@@ -340,11 +340,13 @@ namespace OBNELIN.ScanfieldManager.Calibration
 
         /// <summary>
         /// Asks the user to open an existing file (Yes) or create a new one (No); null on Cancel.
-        /// Kept apart so that only this method touches WPF types.
+        /// A line under the message tells which button does what. Kept apart so that only this
+        /// method touches WPF types.
         /// </summary>
         private static string RequestDatabasePath(string message, out bool create)
         {
             const string filter = "Database Files (*.db)|*.db|All Files (*.*)|*.*";
+            message += "\nYes: open an existing database file. No: create a new database. Cancel: give up.";
             while (true)
             {
                 var result = System.Windows.MessageBox.Show(message, "Database", System.Windows.MessageBoxButton.YesNoCancel, System.Windows.MessageBoxImage.Question);
