@@ -99,19 +99,15 @@ namespace ScanfieldManager
         public int PageIndex
         {
             get { return _pageIndex; }
-            set { SetProperty(ref _pageIndex, value); }
+            set
+            {
+                // Leaving the marking view stops a running mark or preview.
+                if (_pageIndex == MarkingPage && value != MarkingPage)
+                    CancelPattern();
+                SetProperty(ref _pageIndex, value);
+            }
         }
         private int _pageIndex;
-
-        /// <summary>
-        /// Toggled by ChangeExpertViewEvent, like MainWindowViewModel's own flag.
-        /// </summary>
-        public bool IsExpertViewEnabled
-        {
-            get { return _isExpertViewEnabled; }
-            set { SetProperty(ref _isExpertViewEnabled, value); }
-        }
-        private bool _isExpertViewEnabled;
 
         public bool MarkingInProgress
         {
@@ -145,10 +141,6 @@ namespace ScanfieldManager
             _licenseManager = licenseManager;
             _rayguideDialogService = rayguideDialogService;
 
-            // Like MainWindowViewModel, a missing event aggregator leaves the expert view off.
-            if (_eventAggregator != null)
-                _eventAggregator.GetEvent<ChangeExpertViewEvent>().Subscribe(() => IsExpertViewEnabled = !IsExpertViewEnabled);
-
             // Refilling the list drops the selection; the first controller is then chosen.
             ScanControllers.CollectionChanged += OnScanControllersChanged;
 
@@ -162,11 +154,16 @@ namespace ScanfieldManager
         #region Public Methods
 
         /// <summary>
-        /// Selects the calibration and shows its settings page.
+        /// Selects the calibration, moves it to the front of the standard calibrations and shows
+        /// its settings page.
         /// </summary>
         public void OnLaunchCalibration(ICalibration calibration)
         {
             SelectedCalibration = calibration;
+            // The standard calibrations are listed by last use; expert ones are not in that list.
+            var index = AvailableCalibrations.IndexOf(calibration);
+            if (index > 0)
+                AvailableCalibrations.Move(index, 0);
             _eventAggregator.GetEvent<AddBreadcrumbEvent>().Publish(calibration.Name);
             PageIndex = 1;
         }
@@ -266,8 +263,9 @@ namespace ScanfieldManager
         }
 
         /// <summary>
-        /// Shows the marking view and sends the selected calibration's grid to the chosen scan
-        /// controller, with the laser on (Mark) or off (Preview), until it ends or is cancelled.
+        /// Shows the marking view and sends the selected calibration's grid and the mark settings
+        /// to the chosen scan controller, with the laser on (Mark) or off (Preview), until it ends
+        /// or is cancelled.
         /// </summary>
         private async Task RunPatternAsync(bool laserOn)
         {
@@ -300,7 +298,8 @@ namespace ScanfieldManager
             try
             {
                 var positions = ((PatternCalibration)SelectedCalibration).PatternSettings.GetGridPositions();
-                await scanController.MarkAsync(positions, laserOn, cancellationTokenSource.Token);
+                var markSettings = (MarkSettings.JumpSpeed, MarkSettings.MarkSpeed, MarkSettings.LaserPower, MarkSettings.LaserFrequency);
+                await scanController.MarkAsync(positions, laserOn, markSettings, cancellationTokenSource.Token);
                 StatusText = $"{action} \"{SelectedCalibration.Name}\" finished.";
             }
             catch (OperationCanceledException)

@@ -68,16 +68,24 @@ namespace OBNELIN.Marker.Device.ScanController
         }
 
         /// <summary>
-        /// Moves the scanner to each position in turn, with the laser on or off.
+        /// Moves the scanner from the centre to each position in turn, with the laser on or off,
+        /// with the mark settings of the program (its core library holds their type, so they come
+        /// as values). A move takes its length (mm) over the mark speed with the laser on, over the
+        /// jump speed with it off (mm/s).
         /// </summary>
-        public async Task MarkAsync(IEnumerable<(double X, double Y)> positions, bool laserOn, CancellationToken cancellationToken)
+        public async Task MarkAsync(IEnumerable<(double X, double Y)> positions, bool laserOn,
+            (double JumpSpeed, double MarkSpeed, double LaserPower, double LaserFrequency) markSettings, CancellationToken cancellationToken)
         {
-            _logger.Info($"Scan controller {PluginMetadata.ShortLabel}: start {(laserOn ? "marking" : "preview")}.");
+            _logger.Info($"Scan controller {PluginMetadata.ShortLabel}: start {(laserOn ? "marking" : "preview")}, jump speed {markSettings.JumpSpeed} mm/s, mark speed {markSettings.MarkSpeed} mm/s, laser power {markSettings.LaserPower} %, frequency {markSettings.LaserFrequency} Hz.");
+            var speed = laserOn ? markSettings.MarkSpeed : markSettings.JumpSpeed;
+            (double X, double Y) current = (0, 0);
             foreach (var (x, y) in positions)
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 _logger.Trace($"Scan controller {PluginMetadata.ShortLabel}: {(laserOn ? "mark" : "jump")} to ({x}, {y}).");
-                await Task.Delay(20, cancellationToken);
+                var length = Math.Sqrt((x - current.X) * (x - current.X) + (y - current.Y) * (y - current.Y));
+                await Task.Delay(TimeSpan.FromSeconds(length / speed), cancellationToken);
+                current = (x, y);
             }
             _logger.Info($"Scan controller {PluginMetadata.ShortLabel}: {(laserOn ? "marking" : "preview")} done.");
         }
