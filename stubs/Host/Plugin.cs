@@ -219,22 +219,33 @@ namespace OBNELIN.Marker.GUI.Plugin.Services
         {
             CheckName(scanController.Name, null);
             ScanControllers.Add(scanController);
+            _markerAPI.DeviceManager.Devices.Add(CreateDevice(scanController));
             SaveAndUpdateDevices();
         }
 
         /// <summary>
-        /// Replaces the scan controller with that name.
+        /// Replaces the scan controller with that name. Like the host, it keeps the device object
+        /// and changes it in place; its IP address only when the edit changed it.
         /// </summary>
         public void UpdateScanController(string name, ScanControllerEntry scanController)
         {
             CheckName(scanController.Name, name);
-            ScanControllers[IndexOf(name)] = scanController;
+            var index = IndexOf(name);
+            var device = (BaseScanController)_markerAPI.DeviceManager.GetDevice(name);
+            device.PluginMetadata.ShortLabel = scanController.Name;
+            if (scanController.IPAddress != ScanControllers[index].IPAddress)
+            {
+                device.IPAddress = scanController.IPAddress;
+            }
+            device.ScanHeads.First().CorrectionFile = scanController.CorrectionFile;
+            ScanControllers[index] = scanController;
             SaveAndUpdateDevices();
         }
 
         public void RemoveScanController(string name)
         {
             ScanControllers.RemoveAt(IndexOf(name));
+            _markerAPI.DeviceManager.Devices.Remove((BaseScanController)_markerAPI.DeviceManager.GetDevice(name));
             SaveAndUpdateDevices();
         }
 
@@ -256,27 +267,34 @@ namespace OBNELIN.Marker.GUI.Plugin.Services
             }
         }
 
+        /// <summary>
+        /// Writes the devices file after a change of the device objects and publishes
+        /// DevicesChangedEvent.
+        /// </summary>
         private void SaveAndUpdateDevices()
         {
             File.WriteAllText(DeviceConfigurationFile, JsonConvert.SerializeObject(ScanControllers, Formatting.Indented));
-            UpdateDevices();
+            _eventAggregator.GetEvent<DevicesChangedEvent>().Publish();
         }
 
         /// <summary>
-        /// Rebuilds the device manager's scan controllers and publishes DevicesChangedEvent.
+        /// Rebuilds the device manager's scan controllers from the file and publishes
+        /// DevicesChangedEvent.
         /// </summary>
         private void UpdateDevices()
         {
             var devices = _markerAPI.DeviceManager.Devices;
             devices.Clear();
-            foreach (var entry in ScanControllers)
-            {
-                var scanController = new BaseScanController { IPAddress = entry.IPAddress };
-                scanController.PluginMetadata.ShortLabel = entry.Name;
-                scanController.ScanHeads.First().CorrectionFile = entry.CorrectionFile;
-                devices.Add(scanController);
-            }
+            devices.AddRange(ScanControllers.Select(CreateDevice));
             _eventAggregator.GetEvent<DevicesChangedEvent>().Publish();
+        }
+
+        private static BaseScanController CreateDevice(ScanControllerEntry entry)
+        {
+            var scanController = new BaseScanController { IPAddress = entry.IPAddress };
+            scanController.PluginMetadata.ShortLabel = entry.Name;
+            scanController.ScanHeads.First().CorrectionFile = entry.CorrectionFile;
+            return scanController;
         }
     }
 }
