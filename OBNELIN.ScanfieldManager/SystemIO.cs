@@ -7,7 +7,7 @@ namespace OBNELIN.ScanfieldManager
 {
     /// <summary>
     /// The program's files and folders below the local application data folder, and the files of
-    /// the host program (RAYGUIDE) on this machine.
+    /// the host program on this machine.
     /// </summary>
     public sealed class SystemIO
     {

@@ -27,7 +27,6 @@ using OBNELIN.Marker.GUI.Main.Views;
 using OBNELIN.ScanfieldManager;
 using OBNELIN.ScanfieldManager.Calibration;
 using OBNELIN.SPICE3;
-using OBNELIN.Shared;
 using Newtonsoft.Json;
 using Prism.Events;
 using QuickConverter;

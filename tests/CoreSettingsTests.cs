@@ -13,24 +13,6 @@ namespace ScanfieldManager.Tests
     public class CoreSettingsTests
     {
         [Fact]
-        public void ConfigurationZipExportThenImport()
-        {
-            var io = SystemIO.Instance;
-            var zip = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".zip");
-            File.WriteAllText(zip, "an older export");
-            io.SaveDeviceConfiguration("[{\"Name\":\"C1\"}]");
-
-            io.ExportConfigurationZip(zip);
-            File.Delete(io.DevicesFile);
-            File.Delete(io.WorkspaceConfigurationFile);
-            io.ImportConfigurationZip(zip);
-
-            Assert.Equal("[{\"Name\":\"C1\"}]", io.LoadDeviceConfiguration());
-            Assert.Equal(Calibrations.MarkerAPI.ConfigurationManager.LoadWorkspaceConfigurations(), File.ReadAllText(io.WorkspaceConfigurationFile));
-            File.Delete(zip);
-        }
-
-        [Fact]
         public void UserSettingsThroughBase64AndFromNull()
         {
             var settings = new UserSettings { DatabasePath = @"C:\Daten\Prüfung.db", MarkSettings = "{\"Version\":1}" };

@@ -82,8 +82,6 @@ namespace Prism.Events
     {
         public void Subscribe(Action<TPayload> action) => Add(action);
 
-        public void Unsubscribe(Action<TPayload> action) => Remove(action);
-
         public void Publish(TPayload payload)
         {
             foreach (var subscriber in Subscribers<Action<TPayload>>())

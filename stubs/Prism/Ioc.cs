@@ -27,9 +27,6 @@ namespace Prism.Ioc
     {
         public static T Resolve<T>(this IContainerProvider container) => (T)container.Resolve(typeof(T));
 
-        public static IContainerRegistry Register<TFrom, TTo>(this IContainerRegistry registry) where TTo : TFrom
-            => registry.Register(typeof(TFrom), typeof(TTo));
-
         public static IContainerRegistry RegisterSingleton<T>(this IContainerRegistry registry)
             => registry.RegisterSingleton(typeof(T), typeof(T));
 

@@ -9,7 +9,6 @@ using Prism.Events;
 using Prism.Ioc;
 using Prism.Modularity;
 using Prism.Mvvm;
-using Prism.Services.Dialogs;
 
 [assembly: XmlnsDefinition("http://prismlibrary.com/", "Prism.Unity")]
 
@@ -40,7 +39,6 @@ namespace Prism.Unity
         {
             _container.RegisterInstance<IContainerProvider>(_container);
             _container.RegisterSingleton<IEventAggregator, EventAggregator>();
-            _container.RegisterSingleton<IDialogService, DialogService>();
             RegisterTypes(_container);
             ConfigureModuleCatalog(_moduleCatalog);
 
