@@ -227,17 +227,13 @@ namespace ScanfieldManager
         }
 
         /// <summary>
-        /// Back from the settings page, or from the marking view once the user agrees; a running
-        /// mark or preview is then stopped.
+        /// Back from the settings page, or from the marking view once the user agrees; leaving
+        /// the marking view stops a running mark or preview (PageIndex).
         /// </summary>
         private void OnBack()
         {
-            if (PageIndex == MarkingPage)
-            {
-                if (!ShouldExitMarkingView())
-                    return;
-                CancelPattern();
-            }
+            if (PageIndex == MarkingPage && !ShouldExitMarkingView())
+                return;
             ResetMarkingView();
         }
 
