@@ -577,7 +577,8 @@ namespace ScanfieldManager
                 var extension = CorrectionTypesManager.GetFileExtension(correctionType);
                 // The temporary copy gets the extension that belongs to its correction type before
                 // the file is loaded from it.
-                var tempFile = Path.ChangeExtension(Path.GetTempFileName(), extension);
+                var tempFileName = Path.GetTempFileName();
+                var tempFile = Path.ChangeExtension(tempFileName, extension);
                 try
                 {
                     DatabaseAccess.Instance.LoadCorrectionFile(change.CorrectionFileHash, tempFile);
@@ -603,8 +604,10 @@ namespace ScanfieldManager
                 }
                 finally
                 {
-                    // The temporary copy is removed even when loading or parsing fails.
+                    // The temporary copy and the empty file that reserved its name are removed
+                    // even when loading or parsing fails.
                     File.Delete(tempFile);
+                    File.Delete(tempFileName);
                 }
             }
 
@@ -1181,8 +1184,9 @@ namespace ScanfieldManager
                 }
             }
 
-            // Load version from history and current version
-            var historyMarkVersion = HistoryMarkSettings.Version;
+            // Load version from history and current version. HistoryMarkSettings carries the
+            // current version after the merge, so the stored plate gives the history version.
+            var historyMarkVersion = DatabaseAccess.Instance.LoadPlate(DatabaseAccess.Instance.GetAssociatedPlateIDs(calID).First()).MarkSettings.Version;
             var currentMarkVersion = MarkModel.MarkSettings.Version;
 
             // Only shows the warning message box if versions are different
