@@ -1,5 +1,3 @@
-using System.Xml.Serialization;
-using ScanfieldManager;
 using System.Windows;
 using System.Windows.Controls;
 
