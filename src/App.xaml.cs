@@ -173,8 +173,8 @@ namespace ScanfieldManager
             // Loading with a default and then saving writes a settings file with defaults on the
             // first run, so later loads at this level find one. The Shared sections below follow
             // the same pattern.
-            var guiConfigMachine = Calibrations.MarkerAPI.ConfigurationManager.LoadConfiguration<GuiConfiguration>("Gui", ConfigurationLevel.Local) ?? new GuiConfiguration();
-            Calibrations.MarkerAPI.ConfigurationManager.SaveConfiguration(guiConfigMachine, "Gui", ConfigurationLevel.Local);
+            var guiConfigLocal = Calibrations.MarkerAPI.ConfigurationManager.LoadConfiguration<GuiConfiguration>("Gui", ConfigurationLevel.Local) ?? new GuiConfiguration();
+            Calibrations.MarkerAPI.ConfigurationManager.SaveConfiguration(guiConfigLocal, "Gui", ConfigurationLevel.Local);
 
             // No need to load the device in the SFM at all
             var guiConfig = Calibrations.MarkerAPI.ConfigurationManager.LoadConfiguration<GuiConfiguration>("Gui",

@@ -376,7 +376,7 @@ namespace ScanfieldManager
         /// before either update. Subscribing before Publish also catches a completion event raised
         /// during Publish.
         /// </summary>
-        internal void ImportConfigurionFiles(string rayguideDevicesPath, string rayguideWorkspacesPath)
+        internal void ImportConfigurationFiles(string rayguideDevicesPath, string rayguideWorkspacesPath)
         {
             string devicesJson = File.ReadAllText(rayguideDevicesPath);
             string workspacesJson = File.ReadAllText(rayguideWorkspacesPath);
@@ -439,7 +439,7 @@ namespace ScanfieldManager
 
             // Reads the devices and workspace files at SystemIO's fixed paths after
             // ImportConfigurationZip.
-            ImportConfigurionFiles(SystemIO.Instance.DevicesFile, SystemIO.Instance.WorkspaceConfigurationFile);
+            ImportConfigurationFiles(SystemIO.Instance.DevicesFile, SystemIO.Instance.WorkspaceConfigurationFile);
         }
 
         void ReadConfigFromRayguide()
@@ -455,7 +455,7 @@ namespace ScanfieldManager
             string rayguideDevicesPath = SystemIO.Instance.GetRayguideDevicePath();
             string rayguideWorkspacesPath = SystemIO.Instance.GetRayguideWorkspacePath();
 
-            ImportConfigurionFiles(rayguideDevicesPath, rayguideWorkspacesPath);
+            ImportConfigurationFiles(rayguideDevicesPath, rayguideWorkspacesPath);
         }
     }
 }

@@ -1101,7 +1101,7 @@ namespace ScanfieldManager
         /// </summary>
         /// <param name="settings"></param>
         /// <returns>The version.</returns>
-        private static int getVersion(string settings)
+        private static int GetVersion(string settings)
         {
             try
             {
@@ -1168,8 +1168,8 @@ namespace ScanfieldManager
             var job = DatabaseAccess.Instance.LoadJob(calID);
 
             // Load version from history and current version
-            int historyVersion = MainWindowViewModel.getVersion(job.Parameters);
-            int currentVersion = MainWindowViewModel.getVersion(SelectedHistoryCalibration.GetConfig());
+            int historyVersion = MainWindowViewModel.GetVersion(job.Parameters);
+            int currentVersion = MainWindowViewModel.GetVersion(SelectedHistoryCalibration.GetConfig());
 
             // Only shows the warning message box if versions are different
             if (historyVersion != currentVersion)
