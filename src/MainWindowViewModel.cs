@@ -1089,7 +1089,7 @@ namespace ScanfieldManager
         }
 
         /// <summary>
-        /// Shows and displays the m essage .
+        /// Shows and displays the message.
         /// </summary>
         private void ShowMessageBox(string title, string content)
         {
@@ -1358,9 +1358,9 @@ namespace ScanfieldManager
                 MarkModel.CancelPattern();
             }
 
-            // Sub-page 2 of the mark view is the marking view. Closing is cancelled there unless
-            // the mark model agrees to leave it, and then nothing is saved.
-            if (PageIndex == (int)Tabs.New && MarkModel.PageIndex == 2)
+            // Closing is cancelled on the marking view unless the mark model agrees to leave it,
+            // and then nothing is saved.
+            if (PageIndex == (int)Tabs.New && MarkModel.PageIndex == MarkViewModel.MarkingPage)
             {
                 if (MarkModel.ShouldExitMarkingView())
                     MarkModel.ResetMarkingView();

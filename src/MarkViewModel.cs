@@ -29,7 +29,7 @@ namespace ScanfieldManager
         /// <summary>
         /// The sub-page of the marking view, the only one whose leaving is asked.
         /// </summary>
-        private const int MarkingPage = 2;
+        internal const int MarkingPage = 2;
 
         #region Public Properties
 
