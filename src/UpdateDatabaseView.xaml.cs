@@ -1,6 +1,5 @@
 using OBNELIN.ScanfieldManager.Calibration;
 using System;
-using System.CodeDom.Compiler;
 using System.Threading;
 using System.Windows;
 
